@@ -20,7 +20,8 @@ namespace DCBot
 		protected TcpClient Client;
 		protected NetworkStream stream;
 	
-		protected Hashtable hubUsers;
+		// Empty until the first $NickList, so that a $MyINFO arriving before it is dropped.
+		protected Hashtable hubUsers = new Hashtable();
 		protected string hubLock = string.Empty;
 		protected string hubPk = string.Empty;
 		protected string hubBotName = string.Empty;

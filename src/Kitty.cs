@@ -20,7 +20,9 @@ namespace DCBot
 			// This does nothing when the folder already exists. It runs before the file check so
 			// the first WriteXml has a folder to write into.
 			Directory.CreateDirectory("data");
-			if(File.Exists(@"data\rps.xml"))
+			// Under Mono, MONO_IOMAP maps the backslash when a file is opened but not in
+			// File.Exists, so the check builds the path with the system's separator.
+			if(File.Exists(Path.Combine("data", "rps.xml")))
 			{
 				dsRPS = new DataSet();
 				dsRPS.ReadXml(@"data\rps.xml", XmlReadMode.ReadSchema);
@@ -41,10 +43,10 @@ namespace DCBot
 				dtMain.Rows.Add(newRow);
 				dsRPS.WriteXml(@"data\rps.xml", XmlWriteMode.WriteSchema);
 			}
-			// Percent is a computed column added after loading and is never saved, because it is
-			// added after the only WriteXml. Example: 3 won and 4 lost gives 75. With 0 lost it is
-			// 0.
-			dsRPS.Tables["Main"].Columns.Add("Percent", typeof(double));
+			// Percent is a computed column. A file written after a round already holds it, with its
+			// expression. Example: 3 won and 4 lost gives 75. With 0 lost it is 0.
+			if(!dsRPS.Tables["Main"].Columns.Contains("Percent"))
+				dsRPS.Tables["Main"].Columns.Add("Percent", typeof(double));
 			dsRPS.Tables["Main"].Columns["Percent"].Expression = "IIF(FillipsLose=0, 0, FillipsWon*100/FillipsLose)";
 		}
 
@@ -165,8 +167,7 @@ namespace DCBot
 						int fW = (int)dsRPS.Tables["Main"].Select(botFilter)[0]["FillipsWon"];
 						dsRPS.Tables["Main"].Select(botFilter)[0]["FillipsWon"] = fW + 1;
 					}
-					// Scores change only in memory here. Nothing after the constructor writes
-					// rps.xml.
+					dsRPS.WriteXml(@"data\rps.xml", XmlWriteMode.WriteSchema);
 					SendPrivateMessage(nick, replyMessage);
 				}
 				else if(command == "статистика")
@@ -176,16 +177,16 @@ namespace DCBot
 ||||||||>>>>>>> Топ 10 игроков
 
 ";
-					// Sorts by Percent in ascending order, then takes at most the first ten rows.
-					DataRow[] drs = dsRPS.Tables["Main"].Select("", "Percent");
+					// Sorts by Percent in descending order, then takes at most the first ten rows.
+					DataRow[] drs = dsRPS.Tables["Main"].Select("", "Percent DESC");
 					replyMessage += @"      Имя________________Получил щелбанов______Поставил щелбанов
 ";
 					for(int i = 0; i < (drs.Length < 10 ? drs.Length : 10); i ++)
 					{
 						replyMessage += "      " + drs[i]["Name"];
-						// Pads the name to the header column width. Starting at 1 makes each row
-						// one underscore short, and names longer than the header get no padding.
-						for(int j = 1; j < ("Имя________________".Length - ((string)drs[i]["Name"]).Length); j ++)
+						// Pads the name to the header column width. Names longer than the header get
+						// no padding.
+						for(int j = 0; j < ("Имя________________".Length - ((string)drs[i]["Name"]).Length); j ++)
 							replyMessage += "_";
 						replyMessage += drs[i]["FillipsLose"];
 						for(int j = 0; j < ("Получил щелбанов______".Length - drs[i]["FillipsLose"].ToString().Length); j ++)
