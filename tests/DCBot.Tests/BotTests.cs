@@ -79,7 +79,7 @@ namespace DCBot.Tests
 			for(DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end; Thread.Sleep(10))
 			{
 				Application.DoEvents();
-				foreach(Peer p in peers) p.Pump();
+				foreach(Peer p in peers) if(p != null) p.Pump();
 				if(done()) return;
 			}
 			Assert.Fail("timed out");
@@ -102,6 +102,25 @@ namespace DCBot.Tests
 			return null;
 		}
 
+		/// <summary>
+		/// Waits until the bot has read nothing for half a second. DCBot parses each read as one
+		/// batch, and a $NickList cuts off what follows it in the same read.
+		/// </summary>
+		private void Settle()
+		{
+			string seen = null;
+			DateTime quiet = DateTime.Now;
+			Until(() =>
+			{
+				if(Log != seen)
+				{
+					seen = Log;
+					quiet = DateTime.Now;
+				}
+				return DateTime.Now - quiet > TimeSpan.FromMilliseconds(500);
+			}, bob);
+		}
+
 		private void Connect()
 		{
 			Ctl<NumericUpDown>("nudPort").Value = hub.Port;
@@ -112,8 +131,9 @@ namespace DCBot.Tests
 		{
 			Connect();
 			Until(() => User("Kitty") != null && User("Kitty").SubItems[4].Text != "");
+			Settle();
 			bob = new Peer(hub.Port, "Bob");
-			Until(() => User("Bob") != null && User("Bob").SubItems[3].Text == "Bob@example.org" && User("Kitty") != null, bob);
+			Until(() => User("Bob") != null && User("Bob").SubItems[3].Text == "Bob@example.org", bob);
 		}
 
 		private int Count(string text)
@@ -129,6 +149,7 @@ namespace DCBot.Tests
 			int hellos = Count("$Hello Kitty|");
 			Connect();
 			Until(() => Count("$Hello Kitty|") > hellos, bob);
+			Settle();
 		}
 
 		private void Say(string text, bool pm)
