@@ -151,14 +151,41 @@ namespace DCBot
 			stream.BeginWrite(WriteBuffer, 0, WriteBuffer.Length, WriteCallback, stream);
 		}
 		
+		/// <summary>
+		/// A write that fails, as on a dropped connection, raises CloseConnection.
+		/// </summary>
 		private void WriteCallbackFunc(IAsyncResult result)
-		{}	
+		{
+			try
+			{
+				stream.EndWrite(result);
+			}
+			catch
+			{
+				closeConnection = true;
+			}
+		}
 		/// <summary>
 		/// Runs on a thread-pool thread, not the UI thread. The flag is set only after parsing, so
-		/// no new read starts while the buffer is still being decoded.
+		/// no new read starts while the buffer is still being decoded. When the hub has closed the
+		/// connection or the read fails, the flag stays down and CloseConnection is raised.
 		/// </summary>
 		private void ReadCallbackFunc(IAsyncResult result)
 		{
+			int read;
+			try
+			{
+				read = stream.EndRead(result);
+			}
+			catch
+			{
+				read = 0;
+			}
+			if(read == 0)
+			{
+				closeConnection = true;
+				return;
+			}
 			string msg = System.Text.Encoding.Default.GetString(ReadBuf);
 			if(Out != null) Out.WriteLog("Server: ", msg);
 			ParseMessage(msg);
@@ -288,7 +315,10 @@ namespace DCBot
 			{
 				msg = msg.Remove(0, msg.IndexOf("$NickList "));
 				msg = msg.Replace("$NickList ", "");
-				msg = msg.Remove(msg.IndexOf('|'));
+				// A list cut at the end of the read has no closing '|', and its last nick may be cut
+				// too, so it ends at its last "$$".
+				int end = msg.IndexOf('|');
+				msg = msg.Remove(end >= 0 ? end : Math.Max(msg.LastIndexOf("$$"), 0));
 				string[] s = {"$$"};
 				string[] nicks = msg.Split(s, StringSplitOptions.RemoveEmptyEntries);
 				// The user table is rebuilt from scratch on every list. A duplicate nick in one

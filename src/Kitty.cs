@@ -43,6 +43,9 @@ namespace DCBot
 				dtMain.Rows.Add(newRow);
 				dsRPS.WriteXml(@"data\rps.xml", XmlWriteMode.WriteSchema);
 			}
+			// A file written under another nick has no row for this one yet.
+			if(dsRPS.Tables["Main"].Rows.Find(botName) == null)
+				dsRPS.Tables["Main"].Rows.Add(botName, 0, 0);
 			// Percent is a computed column. A file written after a round already holds it, with its
 			// expression. Example: 3 won and 4 lost gives 75. With 0 lost it is 0.
 			if(!dsRPS.Tables["Main"].Columns.Contains("Percent"))

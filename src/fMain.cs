@@ -70,7 +70,7 @@ namespace DCBot
 			{
 				bot.CloseConnection = false;
 				bDisconnect_Click(sender, e);
-				tbLog.AppendText("The hub moved the bot away: disconnected." + Environment.NewLine);
+				tbLog.AppendText("The hub moved the bot away or closed the connection: disconnected." + Environment.NewLine);
 				return;
 			}
 			if(bot.UpdateHubInfo)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -225,6 +226,36 @@ namespace DCBot.Tests
 			Until(() => User("Carol") == null && User("Bob") != null, bob);
 		}
 
+		/// <summary>
+		/// A hub of the test's own sends a $MyINFO before any $NickList, then a list longer than one
+		/// read, then closes the connection.
+		/// </summary>
+		[Fact]
+		public void ReadsGoOnPastAnEarlyMyINFOAndACutListUntilTheHubCloses()
+		{
+			TcpListener fake = new TcpListener(IPAddress.Loopback, 0);
+			fake.Start();
+			Ctl<NumericUpDown>("nudPort").Value = ((IPEndPoint)fake.LocalEndpoint).Port;
+			Ctl<Button>("bConnect").PerformClick();
+			TcpClient hubSide = fake.AcceptTcpClient();
+			Action<string> write = text =>
+			{
+				byte[] data = Encoding.Default.GetBytes(text);
+				hubSide.GetStream().Write(data, 0, data.Length);
+			};
+			write("$MyINFO $ALL Zed Zed desc$ $LAN(T1)\x01$zed@example.org$5$|");
+			Until(() => Log.Contains("Zed desc"));
+			StringBuilder list = new StringBuilder("$NickList ");
+			for(int i = 0; i < 100; i ++) list.Append("u" + i.ToString("000") + new string('x', 200) + "$$");
+			write(list + "|");
+			Until(() => Ctl<ListView>("lvUsers").Items.Count > 0);
+			foreach(ListViewItem item in Ctl<ListView>("lvUsers").Items)
+				Assert.Matches("^u\\d{3}x{200}$", item.Text);
+			hubSide.Close();
+			Until(() => Ctl<Button>("bConnect").Enabled && Log.Contains("closed the connection: disconnected."));
+			fake.Stop();
+		}
+
 		[Fact]
 		public void ChatAndPMReachTheLog()
 		{
@@ -293,6 +324,8 @@ namespace DCBot.Tests
 		[Fact]
 		public void EachOutcomeMovesTheCountsAsItsReplySays()
 		{
+			// A file first written under another nick.
+			new Kitty("Tom");
 			LogIn();
 			string[] words = {"камень", "ножницы", "бумага"};
 			HashSet<string> seen = new HashSet<string>();
