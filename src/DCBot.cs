@@ -219,7 +219,7 @@ namespace DCBot
 				key = key.Remove(i, 1);
 				key = key.Insert(i, c.ToString());
 			}
-			string key2 = "";
+			string escapedKey = "";
 			for(int i = 0; i < key.Length; i ++)
 			{
 				c = key[i];
@@ -228,29 +228,29 @@ namespace DCBot
 				// Characters 0, 5, 36, 96, 124 and 126 would break the framing, so they are sent
 				// as the three-digit /%DCNnnn%/ escape.
 				case (char)0:
-					key2 = key2.Insert(key2.Length, "/%DCN000%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN000%/");
 					break;
 				case (char)5:
-					key2 = key2.Insert(key2.Length, "/%DCN005%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN005%/");
 					break;
 				case (char)96:
-					key2 = key2.Insert(key2.Length, "/%DCN096%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN096%/");
 					break;
 				case (char)124:
-					key2 = key2.Insert(key2.Length, "/%DCN124%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN124%/");
 					break;
 				case (char)126:
-					key2 = key2.Insert(key2.Length, "/%DCN126%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN126%/");
 					break;
 				case (char)36:
-					key2 = key2.Insert(key2.Length, "/%DCN036%/");
+					escapedKey = escapedKey.Insert(escapedKey.Length, "/%DCN036%/");
 					break;
 				default:
-					key2 = key2.Insert(key2.Length, c.ToString());
+					escapedKey = escapedKey.Insert(escapedKey.Length, c.ToString());
 					break;
 				}
 			}
-			return key2;
+			return escapedKey;
 		}
 
 		/// <summary>
