@@ -337,7 +337,7 @@ namespace DCBot
 			{
 				// Accepted only when the match starts at the beginning of the batch or right after
 				// a '|', so text such as "<x> " inside another command is not taken as chat.
-				if((msg.IndexOf(m.Groups[0].Value) == 0 || msg[msg.IndexOf(m.Groups[0].Value) - 1] == '|'))
+				if(msg.IndexOf(m.Groups[0].Value) == 0 || msg[msg.IndexOf(m.Groups[0].Value) - 1] == '|')
 				{
 					string from = m.Groups[1].Value;
 					string message = m.Groups[2].Value;
