@@ -32,8 +32,8 @@ namespace DCBot
 				dsRPS = new DataSet("RPS");
 				DataTable dtMain = dsRPS.Tables.Add("Main");
 				DataColumn col_Name = dtMain.Columns.Add("Name", typeof(string));
-				DataColumn col_FillipsLose = dtMain.Columns.Add("FillipsLose", typeof(int));
-				DataColumn col_FillipsWon = dtMain.Columns.Add("FillipsWon", typeof(int));
+				dtMain.Columns.Add("FillipsLose", typeof(int));
+				dtMain.Columns.Add("FillipsWon", typeof(int));
 				// Name is the key, so each player and the bot have exactly one row.
 				dtMain.PrimaryKey = new DataColumn[]{col_Name};
 				DataRow newRow = dtMain.NewRow();
